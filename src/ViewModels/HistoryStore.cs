@@ -50,6 +50,10 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             using (var conn = OpenConnection())
             {
                 conn.Open();
+                // 兼容旧版本：DeviceType 列改名为 DeviceTypeId，并补充 RegisterKey 列
+                // The rename runs before CREATE INDEX, which needs DeviceTypeId. On a new database
+                // there is no table yet, so it does nothing.
+                MigrateOldColumn(conn, "HistoryRecords", "DeviceType", "DeviceTypeId");
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = @"
@@ -69,8 +73,6 @@ CREATE INDEX IF NOT EXISTS idx_history_dev ON HistoryRecords(DeviceTypeId);
 PRAGMA journal_mode=WAL;";
                     cmd.ExecuteNonQuery();
                 }
-                // 兼容旧版本：DeviceType 列改名为 DeviceTypeId，并补充 RegisterKey 列
-                MigrateOldColumn(conn, "HistoryRecords", "DeviceType", "DeviceTypeId");
                 // Runs after CREATE TABLE, so on a new database the column already exists and this
                 // does nothing. SQLite only allows ADD COLUMN with NOT NULL when a non-null
                 // default is given, hence DEFAULT ''.
