@@ -1213,6 +1213,9 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
                 IsPolling = false;
             }
             LoadProfiles();
+            // LoadProfiles replaces both collections, so the views are pointed at the new ones.
+            OnPropertyChanged("Profiles");
+            OnPropertyChanged("SlaveBindings");
             CurrentProfile = Profiles.FirstOrDefault();
             OnPropertyChanged("CurrentProfileHint");
             CommandManager.InvalidateRequerySuggested();
