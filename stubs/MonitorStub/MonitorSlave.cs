@@ -66,11 +66,6 @@ namespace InsulationResistanceOnlineMonitor.Stubs
             lock (_lock) _slaves[slave].Holding[address] = value;
         }
 
-        public bool Serves(byte slave)
-        {
-            lock (_lock) return _slaves.ContainsKey(slave);
-        }
-
         private void Serve()
         {
             // Every request the program sends (0x03, 0x04, 0x06) is 8 bytes. A pause between bytes
