@@ -32,7 +32,7 @@ namespace InsulationResistanceOnlineMonitor
                 // raised again.
                 _vm.OnPropertyChanged("RegisterCountText");
             };
-            _vm.CurrentProfileChanged += (s, e) =>
+            EventHandler hookRegisters = (s, e) =>
             {
                 var p = _vm.CurrentProfile;
                 if (p == null)
@@ -40,6 +40,9 @@ namespace InsulationResistanceOnlineMonitor
                 // Adding or removing a register in the new profile refreshes the count text.
                 p.Registers.CollectionChanged += (s2, e2) => _vm.OnPropertyChanged("RegisterCountText");
             };
+            _vm.CurrentProfileChanged += hookRegisters;
+            // The profile shown at open is hooked the same way.
+            hookRegisters(this, EventArgs.Empty);
             SyncFuncCodeCheckBoxes();
             RefreshFunctionCodeOptions();
             _vm.OnPropertyChanged("RegisterCountText");
@@ -112,6 +115,8 @@ namespace InsulationResistanceOnlineMonitor
             // The DataGrid bound to Registers uses this same default view, so the filter applies
             // to the grid.
             var view = CollectionViewSource.GetDefaultView(profile.Registers);
+            // Setting Filter throws while a row is still in edit, so the pending edit is committed.
+            RegisterGrid.CommitEdit(DataGridEditingUnit.Row, true);
             // A code of 0 means no filter item is selected, so all registers are shown.
             if (fc == 0)
             {
@@ -409,6 +414,7 @@ namespace InsulationResistanceOnlineMonitor
         {
             // The profiles are saved before the history check. That check then retakes the
             // snapshot, so a later close only prompts for edits made after this save.
+            CommitGridEdits();
             _vm.SaveProfiles();
             HandleModifiedProfilesHistory();
             MessageBox.Show(this, "Device type config saved to:\n" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "device-types.json"), "Save Successful", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -431,6 +437,7 @@ namespace InsulationResistanceOnlineMonitor
             // about history a second time.
             if (!_saveHandled)
             {
+                CommitGridEdits();
                 _vm.SaveProfiles();
                 HandleModifiedProfilesHistory();
                 _saveHandled = true;
@@ -536,11 +543,21 @@ namespace InsulationResistanceOnlineMonitor
         {
             if (!_saveHandled)
             {
+                CommitGridEdits();
                 _vm.SaveProfiles();
                 HandleModifiedProfilesHistory();
                 _saveHandled = true;
             }
             base.OnClosed(e);
+        }
+
+        /// <summary>
+        /// A DataGrid writes a cell only when its edit is committed, which losing focus does not do.
+        /// </summary>
+        private void CommitGridEdits()
+        {
+            foreach (var grid in new[] { RegisterGrid, MappingGrid, BitFieldGrid, BitFieldMappingGrid, PollCommandGrid, PredefinedCommandGrid, BitSegmentGrid, BitOptionGrid })
+                grid.CommitEdit(DataGridEditingUnit.Row, true);
         }
 
         private readonly Dictionary<string, string> _profileSnapshots = new Dictionary<string, string>();

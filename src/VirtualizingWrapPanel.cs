@@ -75,6 +75,8 @@ namespace InsulationResistanceOnlineMonitor
             // the extent also covers items that have no container.
             _totalItems = owner?.Items?.Count ?? 0;
 
+            // Reading InternalChildren connects the panel to its generator, which is null until then.
+            _ = InternalChildren;
             var generator = ItemContainerGenerator;
             if (generator == null) return new Size(0, 0);
             var cg = generator as System.Windows.Controls.ItemContainerGenerator;
@@ -143,7 +145,7 @@ namespace InsulationResistanceOnlineMonitor
                 }
                 else
                 {
-                    var p = generator.GeneratorPositionFromIndex(firstVisibleIndex - 1);
+                    var p = generator.GeneratorPositionFromIndex(firstVisibleIndex);
                     startPosition = (p.Index == -1 && p.Offset == 0) ? new GeneratorPosition(-1, 0) : p;
                 }
 
