@@ -198,6 +198,8 @@ namespace InsulationResistanceOnlineMonitor
                 Results.Add(new ScanResultItem { Address = (byte)a });
             }
 
+            // The previous scan has ended, so its token source is released before the new one.
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
             _isScanning = true;
 

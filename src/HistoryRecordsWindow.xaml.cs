@@ -168,10 +168,12 @@ namespace InsulationResistanceOnlineMonitor
 
         private static string GetColumnName(RegisterDefinition reg)
         {
-            // Example: a register at address 0x1A with no display name becomes column "0x001A".
+            // Example: a register at address 0x1A with no display name becomes column "0x001A", and
+            // so does one named like the fixed Time or Slave column, which the table already has.
             // Registers that share a display name share one column, and the record read last fills
             // it.
-            return string.IsNullOrEmpty(reg.DisplayName) ? "0x" + reg.Address.ToString("X4") : reg.DisplayName;
+            return string.IsNullOrEmpty(reg.DisplayName) || reg.DisplayName == ColTime || reg.DisplayName == ColSlave
+                ? "0x" + reg.Address.ToString("X4") : reg.DisplayName;
         }
 
         private static string GetRegisterKey(RegisterDefinition reg)
@@ -727,8 +729,9 @@ namespace InsulationResistanceOnlineMonitor
                     StatusText.Text = "Filtered history cleared";
                     _vm.Log("SYS", "History cleared (by filter)");
                 }
-                // Profiles may have changed, so the type list is rebuilt, and the re-query returns
-                // to page 1.
+                // Profiles may have changed, so the name/id maps and the type list are rebuilt, and
+                // the re-query returns to page 1.
+                RebuildProfileMaps();
                 RefreshDeviceTypes();
                 ExecuteQuery();
             }

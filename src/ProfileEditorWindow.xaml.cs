@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -22,7 +24,7 @@ namespace InsulationResistanceOnlineMonitor
             _vm = vm;
             InitializeComponent();
             DataContext = _vm;
-            _vm.PropertyChanged += (s, e) =>
+            PropertyChangedEventHandler profileSwitched = (s, e) =>
             {
                 if (e.PropertyName != "CurrentProfile")
                     return;
@@ -32,17 +34,34 @@ namespace InsulationResistanceOnlineMonitor
                 // raised again.
                 _vm.OnPropertyChanged("RegisterCountText");
             };
+            _vm.PropertyChanged += profileSwitched;
+            NotifyCollectionChangedEventHandler registersChanged = (s2, e2) => _vm.OnPropertyChanged("RegisterCountText");
+            ObservableCollection<RegisterDefinition> hookedRegisters = null;
             EventHandler hookRegisters = (s, e) =>
             {
+                // Only the current profile's registers are hooked, so switching back and forth
+                // does not pile up handlers.
+                if (hookedRegisters != null)
+                    hookedRegisters.CollectionChanged -= registersChanged;
+                hookedRegisters = null;
                 var p = _vm.CurrentProfile;
                 if (p == null)
                     return;
                 // Adding or removing a register in the new profile refreshes the count text.
-                p.Registers.CollectionChanged += (s2, e2) => _vm.OnPropertyChanged("RegisterCountText");
+                hookedRegisters = p.Registers;
+                p.Registers.CollectionChanged += registersChanged;
             };
             _vm.CurrentProfileChanged += hookRegisters;
             // The profile shown at open is hooked the same way.
             hookRegisters(this, EventArgs.Empty);
+            // The view model outlives this window, so its handlers are detached on close.
+            Closed += (s, e) =>
+            {
+                _vm.PropertyChanged -= profileSwitched;
+                _vm.CurrentProfileChanged -= hookRegisters;
+                if (hookedRegisters != null)
+                    hookedRegisters.CollectionChanged -= registersChanged;
+            };
             SyncFuncCodeCheckBoxes();
             RefreshFunctionCodeOptions();
             _vm.OnPropertyChanged("RegisterCountText");

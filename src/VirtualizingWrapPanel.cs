@@ -225,7 +225,9 @@ namespace InsulationResistanceOnlineMonitor
             if (args.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset
                 && InternalChildren.Count > 0)
             {
-                ItemContainerGenerator?.Remove(new GeneratorPosition(0, 0), InternalChildren.Count);
+                // The generator has already dropped its containers on a Reset, so Remove finds no
+                // realized items and throws; only the panel's children are left to remove.
+                try { ItemContainerGenerator?.Remove(new GeneratorPosition(0, 0), InternalChildren.Count); } catch { }
                 RemoveInternalChildRange(0, InternalChildren.Count);
             }
             base.OnItemsChanged(sender, args);

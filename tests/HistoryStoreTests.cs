@@ -42,6 +42,17 @@ namespace InsulationResistanceOnlineMonitor.Tests
             }
         }
 
+        private static void Execute(string sql)
+        {
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "history", "history.db")))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+            }
+        }
+
         [Fact]
         public void PagedQueryGroupsByTimeAndSlave()
         {
@@ -64,6 +75,28 @@ namespace InsulationResistanceOnlineMonitor.Tests
             var second = _store.GetFlatRowsByFilterPaged(T0.AddSeconds(1), T0.AddSeconds(1.5), null, null, 1, 10, out total);
             Assert.Equal(2, total);
             Assert.Equal(new[] { "101", "Normal", "201", "Alarm" }, second.Select(r => r.DisplayValue));
+        }
+
+        [Fact]
+        public void GetAllReturnsEachFlushedEntryOnce()
+        {
+            AddReadings();
+            _store.Flush(null);
+
+            Assert.Equal(5, _store.GetAll().Count);
+        }
+
+        [Fact]
+        public void FailedFlushKeepsItsEntriesForTheNextFlush()
+        {
+            _store.Add(Entry(T0, 1, "A", "04:0000", "Resistance", "120", ""));
+            Execute("ALTER TABLE HistoryRecords RENAME TO HistoryRecordsAway;");
+
+            _store.Flush(null);
+            Execute("ALTER TABLE HistoryRecordsAway RENAME TO HistoryRecords;");
+            _store.Flush(null);
+
+            Assert.Equal(1, _store.GetRecordCount());
         }
 
         [Fact]

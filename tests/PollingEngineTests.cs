@@ -76,6 +76,18 @@ namespace InsulationResistanceOnlineMonitor.Tests
         }
 
         [Fact]
+        public void StopRightAfterStartEndsTheRun()
+        {
+            // Stop may cancel before the poll thread has begun; repeated so that order comes up.
+            for (int i = 0; i < 500; i++)
+            {
+                _engine.Start(new[] { Slave(1) }, 1000);
+                Assert.True(_engine.Stop(3000));
+                Assert.False(_engine.IsRunning);
+            }
+        }
+
+        [Fact]
         public void StartRefusesBadSettingsBeforeRunning()
         {
             Assert.Throws<ArgumentException>(() => _engine.Start(new PollSlaveConfig[0], 1000));

@@ -203,13 +203,14 @@ namespace InsulationResistanceOnlineMonitor.Communication
             }
             catch
             {
-                // Any other exception ends the probe as found, without trying 0x04.
-                return true; // Non-timeout exception indicates slave replied: slave exists
+                // Any other exception is local (for example the port is not open): nothing was
+                // received, so the probe ends as not found, without trying 0x04.
+                return false;
             }
 
             try
             {
-                // This is reached only after the 0x03 attempt timed out. Unlike that attempt, an
+                // This is reached only after the 0x03 attempt timed out. As in that attempt, an
                 // unexpected exception here counts as no response. A missing slave therefore costs
                 // two full timeouts, e.g. 2 × 500ms = 1s with timeoutMs 500.
                 ReadInputRegisters(slaveAddress, 0, 1, cancellationToken, timeoutMs);

@@ -151,8 +151,10 @@ namespace InsulationResistanceOnlineMonitor.Communication
                 _running = true;
 
                 // LongRunning asks the default scheduler for a dedicated thread, since the loop
-                // blocks on serial reads and waits for its whole lifetime.
-                _pollTask = Task.Factory.StartNew(() => PollLoop(snapshot, cyclePeriodMs, token), token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                // blocks on serial reads and waits for its whole lifetime. The task is not given
+                // the token: the loop watches it, so a Stop before the loop begins still runs the
+                // loop's finally, which clears _running.
+                _pollTask = Task.Factory.StartNew(() => PollLoop(snapshot, cyclePeriodMs, token), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
         }
 

@@ -142,7 +142,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             // Otherwise up to three decimals are shown: 7 × 0.125 gives "0.875", and 1 × 0.0001
             // gives "0".
             if (Math.Abs(scaled - Math.Round(scaled)) < 1e-9)
-                return ((int)Math.Round(scaled)).ToString(CultureInfo.InvariantCulture);
+                return ((long)Math.Round(scaled)).ToString(CultureInfo.InvariantCulture);
             return scaled.ToString("0.###", CultureInfo.InvariantCulture);
         }
 
@@ -689,8 +689,8 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             set
             {
                 // Detaches from the previous profile so it no longer raises ProfileName on this
-                // binding.
-                if (_profile != null && !object.ReferenceEquals(_profile, value))
+                // binding; the same profile assigned again is detached too, so it is hooked once.
+                if (_profile != null)
                     _profile.PropertyChanged -= Profile_PropertyChanged;
                 _profile = value;
                 if (_profile != null) _profile.PropertyChanged += Profile_PropertyChanged;

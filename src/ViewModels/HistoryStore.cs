@@ -227,54 +227,65 @@ PRAGMA journal_mode=WAL;";
                 if (batch.Count == 0)
                     return;
 
-                using (var conn = OpenConnection())
+                try
                 {
-                    conn.Open();
-                    using (var tx = conn.BeginTransaction())
+                    using (var conn = OpenConnection())
                     {
-                        using (var cmd = conn.CreateCommand())
+                        conn.Open();
+                        using (var tx = conn.BeginTransaction())
                         {
-                            cmd.Transaction = tx;
-                            cmd.CommandText = @"INSERT INTO HistoryRecords
+                            using (var cmd = conn.CreateCommand())
+                            {
+                                cmd.Transaction = tx;
+                                cmd.CommandText = @"INSERT INTO HistoryRecords
     (Timestamp, SlaveAddress, DeviceTypeId, RegisterKey, RegisterName, DisplayValue, Unit)
 VALUES (@ts, @slave, @dev, @rkey, @name, @val, @unit)";
 
-                            // Parameters are created once and their values reset per row. Each
-                            // register item becomes its own row, so an entry with N items inserts
-                            // N rows in one transaction.
-                            var pTs = cmd.Parameters.Add("@ts", SqliteType.Text);
-                            var pSlave = cmd.Parameters.Add("@slave", SqliteType.Integer);
-                            var pDev = cmd.Parameters.Add("@dev", SqliteType.Text);
-                            var pRKey = cmd.Parameters.Add("@rkey", SqliteType.Text);
-                            var pName = cmd.Parameters.Add("@name", SqliteType.Text);
-                            var pVal = cmd.Parameters.Add("@val", SqliteType.Text);
-                            var pUnit = cmd.Parameters.Add("@unit", SqliteType.Text);
+                                // Parameters are created once and their values reset per row. Each
+                                // register item becomes its own row, so an entry with N items inserts
+                                // N rows in one transaction.
+                                var pTs = cmd.Parameters.Add("@ts", SqliteType.Text);
+                                var pSlave = cmd.Parameters.Add("@slave", SqliteType.Integer);
+                                var pDev = cmd.Parameters.Add("@dev", SqliteType.Text);
+                                var pRKey = cmd.Parameters.Add("@rkey", SqliteType.Text);
+                                var pName = cmd.Parameters.Add("@name", SqliteType.Text);
+                                var pVal = cmd.Parameters.Add("@val", SqliteType.Text);
+                                var pUnit = cmd.Parameters.Add("@unit", SqliteType.Text);
 
-                            foreach (var entry in batch)
-                            {
-                                // This fixed, zero-padded format sorts as text in time order.
-                                // BuildWhere uses the same format, so the string comparisons
-                                // against @start/@end select a real time range.
-                                string ts = entry.Timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff");
-                                pSlave.Value = entry.SlaveAddress;
-                                // Nulls are stored as empty strings to satisfy the NOT NULL
-                                // columns. Reads still check Unit for NULL because that column
-                                // allows it.
-                                pDev.Value = entry.DeviceTypeId ?? "";
-
-                                foreach (var item in entry.Items)
+                                foreach (var entry in batch)
                                 {
-                                    pTs.Value = ts;
-                                    pRKey.Value = item.RegisterKey ?? "";
-                                    pName.Value = item.RegisterName ?? "";
-                                    pVal.Value = item.DisplayValue ?? "";
-                                    pUnit.Value = item.Unit ?? "";
-                                    cmd.ExecuteNonQuery();
+                                    // This fixed, zero-padded format sorts as text in time order.
+                                    // BuildWhere uses the same format, so the string comparisons
+                                    // against @start/@end select a real time range.
+                                    string ts = entry.Timestamp.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                                    pSlave.Value = entry.SlaveAddress;
+                                    // Nulls are stored as empty strings to satisfy the NOT NULL
+                                    // columns. Reads still check Unit for NULL because that column
+                                    // allows it.
+                                    pDev.Value = entry.DeviceTypeId ?? "";
+
+                                    foreach (var item in entry.Items)
+                                    {
+                                        pTs.Value = ts;
+                                        pRKey.Value = item.RegisterKey ?? "";
+                                        pName.Value = item.RegisterName ?? "";
+                                        pVal.Value = item.DisplayValue ?? "";
+                                        pUnit.Value = item.Unit ?? "";
+                                        cmd.ExecuteNonQuery();
+                                    }
                                 }
+                                tx.Commit();
                             }
-                            tx.Commit();
                         }
                     }
+                }
+                catch (Exception)
+                {
+                    // Nothing was committed, so the batch goes back to the queue and the next
+                    // flush writes it; the timer thread must not end the process.
+                    foreach (var e in batch)
+                        _pending.Enqueue(e);
+                    return;
                 }
 
                 // 刷新内存缓存
@@ -290,18 +301,12 @@ VALUES (@ts, @slave, @dev, @rkey, @name, @val, @unit)";
         }
 
         /// <summary>
-        /// 获取全部历史记录（内存缓存 + SQLite）
+        /// 获取全部历史记录（SQLite；内存缓存中的条目也都已写入数据库）
         /// </summary>
         public List<HistoryEntry> GetAll()
         {
             Flush(null);
-            var all = new List<HistoryEntry>();
-            lock (_cacheLock)
-            {
-                all.AddRange(_cache);
-            }
-            all.AddRange(LoadFromDb("1=1", null));
-            return all;
+            return LoadFromDb("1=1", null);
         }
 
         public List<HistoryEntry> GetByTimeRange(DateTime start, DateTime end)
@@ -467,45 +472,50 @@ ORDER BY h.Id;";
         /// </summary>
         public void Clear(DateTime? start, DateTime? end, byte? slave, string deviceTypeId)
         {
-            bool hasFilter = start.HasValue || end.HasValue || slave.HasValue || !string.IsNullOrEmpty(deviceTypeId);
+            // The flush lock keeps a batch that Flush has taken from being written after the
+            // DELETE below, which would bring cleared entries back.
+            lock (_flushLock)
+            {
+                bool hasFilter = start.HasValue || end.HasValue || slave.HasValue || !string.IsNullOrEmpty(deviceTypeId);
 
-            // Without a filter, every cached and pending entry is discarded. The DELETE below then
-            // runs with "1=1" and removes every row.
-            if (!hasFilter)
-            {
-                // 无筛选条件：全部清除
-                lock (_cacheLock) { _cache.Clear(); }
-                while (_pending.TryDequeue(out _)) { }
-            }
-            else
-            {
-                // 1. 先清除内存缓存
-                lock (_cacheLock)
+                // Without a filter, every cached and pending entry is discarded. The DELETE below then
+                // runs with "1=1" and removes every row.
+                if (!hasFilter)
                 {
-                    _cache.RemoveAll(e => MatchesFilter(e, start, end, slave, deviceTypeId));
+                    // 无筛选条件：全部清除
+                    lock (_cacheLock) { _cache.Clear(); }
+                    while (_pending.TryDequeue(out _)) { }
+                }
+                else
+                {
+                    // 1. 先清除内存缓存
+                    lock (_cacheLock)
+                    {
+                        _cache.RemoveAll(e => MatchesFilter(e, start, end, slave, deviceTypeId));
+                    }
+
+                    // 2. 清除队列中的待写入数据
+                    var remaining = new System.Collections.Generic.List<HistoryEntry>();
+                    while (_pending.TryDequeue(out var e))
+                    {
+                        if (!MatchesFilter(e, start, end, slave, deviceTypeId))
+                            remaining.Add(e);
+                    }
+                    foreach (var e in remaining)
+                        _pending.Enqueue(e);
                 }
 
-                // 2. 清除队列中的待写入数据
-                var remaining = new System.Collections.Generic.List<HistoryEntry>();
-                while (_pending.TryDequeue(out var e))
+                // 3. 清除 SQLite 数据库中的记录
+                var param = BuildWhere(start, end, slave, deviceTypeId, out string where);
+                using (var conn = OpenConnection())
                 {
-                    if (!MatchesFilter(e, start, end, slave, deviceTypeId))
-                        remaining.Add(e);
-                }
-                foreach (var e in remaining)
-                    _pending.Enqueue(e);
-            }
-
-            // 3. 清除 SQLite 数据库中的记录
-            var param = BuildWhere(start, end, slave, deviceTypeId, out string where);
-            using (var conn = OpenConnection())
-            {
-                conn.Open();
-                using (var cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = "DELETE FROM HistoryRecords WHERE " + where + ";";
-                    AddParameters(cmd, param);
-                    cmd.ExecuteNonQuery();
+                    conn.Open();
+                    using (var cmd = conn.CreateCommand())
+                    {
+                        cmd.CommandText = "DELETE FROM HistoryRecords WHERE " + where + ";";
+                        AddParameters(cmd, param);
+                        cmd.ExecuteNonQuery();
+                    }
                 }
             }
         }

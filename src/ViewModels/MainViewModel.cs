@@ -1027,10 +1027,13 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             var sb = new System.Text.StringBuilder();
             int indent = 0;
             bool inString = false;
+            // Set after a backslash inside a string that is not itself escaped, so "\\" ends
+            // with escaped false and the quote after it closes the string.
+            bool escaped = false;
             for (int i = 0; i < json.Length; i++)
             {
                 char c = json[i];
-                if (c == '"' && (i == 0 || json[i - 1] != '\\'))
+                if (c == '"' && !escaped)
                 {
                     inString = !inString;
                     sb.Append(c);
@@ -1038,6 +1041,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
                 }
                 if (inString)
                 {
+                    escaped = !escaped && c == '\\';
                     sb.Append(c);
                     continue;
                 }
@@ -1641,16 +1645,17 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
 
                 if (r04Field != null)
                 {
+                    // The address 7 field is missing until a result has covered that register.
                     if (!r04Cached.HasValue)
                     {
                         r04Field.IsAlarming = false;
-                        r07Field.IsAlarming = false;
+                        if (r07Field != null) r07Field.IsAlarming = false;
                     }
                     else
                     {
                         bool isAlarm = Math.Abs(r04Cached.Value - 1.0) < 0.000000001;
                         r04Field.IsAlarming = isAlarm;
-                        r07Field.IsAlarming = isAlarm;
+                        if (r07Field != null) r07Field.IsAlarming = isAlarm;
                     }
                 }
             }
