@@ -8,6 +8,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using InsulationResistanceOnlineMonitor.Communication;
 using InsulationResistanceOnlineMonitor.ViewModels;
 
 namespace InsulationResistanceOnlineMonitor
@@ -347,9 +348,9 @@ namespace InsulationResistanceOnlineMonitor
             if (profile == null)
                 return;
             // At most 10 polling commands are allowed.
-            if (profile.PollCommands.Count >= 10)
+            if (profile.PollCommands.Count >= PollingEngine.MaxCommandsPerSlave)
             {
-                MessageBox.Show(this, string.Format("Polling commands maximum {0}", 10), "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(this, string.Format("Polling commands maximum {0}", PollingEngine.MaxCommandsPerSlave), "Info", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             profile.PollCommands.Add(new CommandDefinition

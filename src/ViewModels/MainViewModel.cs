@@ -782,7 +782,7 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
             if (pollOnly)
             {
                 // Poll commands are capped at ten, and any extras are removed from the end.
-                while (commands.Count > 10)
+                while (commands.Count > PollingEngine.MaxCommandsPerSlave)
                     commands.RemoveAt(commands.Count - 1);
             }
             foreach (var c in commands)
@@ -2034,9 +2034,9 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
         {
             int cycleSeconds;
             // The cycle is entered in seconds and must be 1–3600 s, that is 1,000–3,600,000 ms.
-            if (!int.TryParse(PollCycleSecondsText, NumberStyles.Integer, CultureInfo.InvariantCulture, out cycleSeconds) || cycleSeconds * 1000 < 1000 || cycleSeconds * 1000 > 3600000)
+            if (!int.TryParse(PollCycleSecondsText, NumberStyles.Integer, CultureInfo.InvariantCulture, out cycleSeconds) || cycleSeconds * 1000 < PollingEngine.MinCyclePeriodMs || cycleSeconds * 1000 > PollingEngine.MaxCyclePeriodMs)
             {
-                Log("ERR", string.Format("Invalid poll cycle: must be an integer between {0}~{1} (s)", 1, 3600));
+                Log("ERR", string.Format("Invalid poll cycle: must be an integer between {0}~{1} (s)", PollingEngine.MinCyclePeriodMs / 1000, PollingEngine.MaxCyclePeriodMs / 1000));
                 return;
             }
 
@@ -2072,9 +2072,9 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
                 int interval = 0;
                 if (!string.IsNullOrWhiteSpace(row.IntervalText))
                 {
-                    if (!int.TryParse(row.IntervalText.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out interval) || interval < 100 || interval > 60000)
+                    if (!int.TryParse(row.IntervalText.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out interval) || interval < PollingEngine.MinIntervalMs || interval > PollingEngine.MaxIntervalMs)
                     {
-                        Log("ERR", string.Format("Polling table row {0}: invalid frame interval; must be empty (no wait) or an integer between {1}~{2} (ms)", i + 1, 100, 60000));
+                        Log("ERR", string.Format("Polling table row {0}: invalid frame interval; must be empty (no wait) or an integer between {1}~{2} (ms)", i + 1, PollingEngine.MinIntervalMs, PollingEngine.MaxIntervalMs));
                         return;
                     }
                 }
