@@ -5,9 +5,6 @@ using System.Runtime.Serialization;
 
 namespace InsulationResistanceOnlineMonitor.ViewModels
 {
-    // -------------------------------------------------------------------------
-    // SlavePollSetting -> [DataContract]
-    // -------------------------------------------------------------------------
     [DataContract]
     public class SlavePollSetting
     {
@@ -18,9 +15,6 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
         [DataMember] public int IntervalMs { get; set; }
     }
 
-    // -------------------------------------------------------------------------
-    // DeviceTypeStore -> [DataContract]
-    // -------------------------------------------------------------------------
     [DataContract]
     public class DeviceTypeStore
     {
@@ -33,9 +27,6 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
         [DataMember] public ObservableCollection<SlavePollSetting> Slaves { get; set; } = new ObservableCollection<SlavePollSetting>();
     }
 
-    // -------------------------------------------------------------------------
-    // RegisterHistoryItem -> [DataContract]
-    // -------------------------------------------------------------------------
     [DataContract]
     public class RegisterHistoryItem
     {
@@ -79,9 +70,6 @@ namespace InsulationResistanceOnlineMonitor.ViewModels
         public List<string> BitFieldNames { get; set; }
     }
 
-    // -------------------------------------------------------------------------
-    // HistoryEntry -> [DataContract]
-    // -------------------------------------------------------------------------
     [DataContract]
     public class HistoryEntry
     {

@@ -332,7 +332,7 @@ VALUES (@ts, @slave, @dev, @rkey, @name, @val, @unit)";
         }
 
         /// <summary>
-        /// v2.5: 按筛选条件扁平化加载历史记录（每行1个寄存器值）
+        /// 按筛选条件扁平化加载历史记录（每行1个寄存器值）
         /// 供 History 扁平化表格 UI 使用
         /// </summary>
         public List<HistoryRecordRow> GetFlatRowsByFilter(DateTime? start, DateTime? end, byte? slave, string deviceTypeId)
@@ -343,7 +343,7 @@ VALUES (@ts, @slave, @dev, @rkey, @name, @val, @unit)";
         }
 
         /// <summary>
-        /// v2.5: 按分组分页的扁平化查询
+        /// 按分组分页的扁平化查询
         /// 先 COUNT(*) 拿总分组数 totalGroups，再用 DISTINCT + LIMIT/OFFSET 取当前页分组
         /// 只拿当前页的扁平行，应对千万级历史表不会全装内存
         /// </summary>
@@ -756,7 +756,7 @@ ORDER BY h.Id;";
         }
 
         /// <summary>
-        /// v2.5: 扁平化加载历史行（每行 1 个寄存器值）
+        /// 扁平化加载历史行（每行 1 个寄存器值）
         /// </summary>
         private List<HistoryRecordRow> LoadFlatRows(string whereClause, Dictionary<string, object> parameters)
         {
